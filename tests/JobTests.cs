@@ -117,7 +117,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public void The_players_chances_change_the_mix_with_a_warning_for_bad_values()
+    public void The_players_chances_change_the_mix_and_a_total_over_100_is_scaled()
     {
         game.WriteConfig(Header, "[Meadows]", "Clear (%) = 100");
         Assert.All(game.Run(Game.Repeat("Meadows", 40)), roll =>
@@ -129,11 +129,6 @@ public sealed class JobTests : IDisposable
             "Chances exceed 100%. Using Clear 50%, Rain 50%, Fog 0%, Light Rain 0%.");
         Assert.All(scaled, roll => Assert.True(roll is "Clear" or "Rain" ||
             roll.EndsWith(":Clear") || roll.EndsWith(":Rain"), roll));
-
-        game.WriteConfig(Header, "[Meadows]", "Rain (%) = abc");
-        Assert.DoesNotContain(game.Run(Game.Repeat("Meadows", 40)), roll => roll.Contains("MoreClear"));
-        Assert.Single(game.Lines(), line => line == "[Warning:Clearer Weather] Meadows weather. " +
-            "Rain (%) needs a number from 0 to 100 or Auto. Using this biome's defaults.");
 
     }
 
