@@ -25,17 +25,13 @@ public static class Host
         Plugin plugin = Load(gameFolder);
         EnvMan manager = BuildWorld();
         var terminal = new Terminal();
-        long seconds = 0;
+        long period = 0;
         for (string line; (line = input.ReadLine()) != null;)
         {
             line = line.Trim();
             if (line == DarkMeadows || line != nameof(Heightmap.Biome.None) &&
                 Enum.IsDefined(typeof(Heightmap.Biome), line))
-            {
-                seconds += manager.m_environmentDuration;
-                manager.UpdateEnvironment(seconds, Sector(line));
-                Console.WriteLine(manager.GetCurrentEnvironment()?.m_name);
-            }
+                Console.WriteLine(Roll(manager, ++period, line)?.m_name);
             else if (line == "unload")
             {
                 Unload(plugin);
@@ -59,7 +55,14 @@ public static class Host
         if (plugin != null) Call(plugin, "OnDestroy");
     }
 
-    public static BiomeSector Sector(string place) => place == DarkMeadows
+    /// <summary>Rolls the weather of this weather period at this place; returns the current one.</summary>
+    public static EnvSetup Roll(EnvMan manager, long period, string place)
+    {
+        manager.UpdateEnvironment(period * manager.m_environmentDuration, Sector(place));
+        return manager.GetCurrentEnvironment();
+    }
+
+    private static BiomeSector Sector(string place) => place == DarkMeadows
         ? new() { Biome = Heightmap.Biome.Meadows, AltBiomes = [AltBiomeList.m_altBiomes[0]] }
         : new() { Biome = Enum.Parse<Heightmap.Biome>(place) };
 

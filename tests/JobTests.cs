@@ -67,10 +67,7 @@ public sealed class JobTests : IDisposable
         manager.m_environments.Find(env => env.m_name == "Mistlands_clear").m_windMin = 5;
         EnvSetup current = null;
         for (long period = 1; current?.m_name.StartsWith("MoreClearWeather:") != true; period++)
-        {
-            manager.UpdateEnvironment(period * manager.m_environmentDuration, Host.Sector("Swamp"));
-            current = manager.GetCurrentEnvironment();
-        }
+            current = Host.Roll(manager, period, "Swamp");
         Host.Unload(plugin);
         Assert.Equal(0.1f, current.m_windMin);
     }
@@ -92,10 +89,7 @@ public sealed class JobTests : IDisposable
         EnvMan manager = Host.BuildWorld();
         manager.m_environments.RemoveAll(env => env.m_name == "LightRain");
         for (long period = 1; period <= 30; period++)
-        {
-            manager.UpdateEnvironment(period * manager.m_environmentDuration, Host.Sector("Meadows"));
-            Assert.DoesNotContain("MoreClearWeather", manager.GetCurrentEnvironment().m_name);
-        }
+            Assert.DoesNotContain("MoreClearWeather", Host.Roll(manager, period, "Meadows").m_name);
         Host.Unload(plugin);
         Assert.Single(game.Lines(), line =>
             line == "[Warning:Clearer Weather] Weather preset 'LightRain' is unavailable. Using the original roll.");
@@ -178,11 +172,11 @@ public sealed class JobTests : IDisposable
         // Loaded again over the same world, the plugin binds every section again.
         Plugin plugin = Host.Load(game.Folder);
         EnvMan manager = Host.BuildWorld();
-        manager.UpdateEnvironment(manager.m_environmentDuration, Host.Sector("Swamp"));
+        Host.Roll(manager, 1, "Swamp");
         Host.Unload(plugin);
         File.Delete(game.ConfigPath);
         plugin = Host.Load(game.Folder);
-        manager.UpdateEnvironment(manager.m_environmentDuration, Host.Sector("Swamp"));
+        Host.Roll(manager, 2, "Swamp");
         Host.Unload(plugin);
         Assert.Contains("[Ocean]", File.ReadAllText(game.ConfigPath));
     }
