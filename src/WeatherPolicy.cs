@@ -31,10 +31,10 @@ internal static class WeatherPolicy
             totals.TryGetValue(name, out double total);
             totals[name] = total + entry.m_weight;
         }
-        double total2 = totals.Values.Sum();
+        double sum = totals.Values.Sum();
         // Weights 2, 1 and 1 become 50, 25 and 25. An empty table skips the division.
         return totals.ToDictionary(pair => pair.Key,
-            pair => pair.Value * 100 / total2, StringComparer.Ordinal);
+            pair => pair.Value * 100 / sum, StringComparer.Ordinal);
     }
 
     internal static Dictionary<string, double> Resolve(
@@ -64,23 +64,23 @@ internal static class WeatherPolicy
         IReadOnlyDictionary<string, double> target, double roll)
     {
         if (!native.TryGetValue(original, out double originalChance)) return null;
-        target.TryGetValue(original, out double selected);
-        double remaining = originalChance - selected;
+        target.TryGetValue(original, out double targetChance);
+        double moved = originalChance - targetChance;
         // A weather keeps its roll with probability target/native. For example, with native Rain
         // 40 and target 10, rolls below 30/40 = 0.75 are moved.
-        if (remaining <= Epsilon || roll * originalChance >= remaining) return null;
-        double selectedTable = target.Sum(row =>
+        if (moved <= Epsilon || roll * originalChance >= moved) return null;
+        double surplus = target.Sum(row =>
             Math.Max(0, row.Value - ChanceOf(native, row.Key)));
         // The moved part of the roll is stretched over the total surplus of the rows whose target
         // exceeds native, then walked row by row. The fallback covers rounding at the end.
-        double chart = roll * originalChance / remaining * selectedTable;
+        double point = roll * originalChance / moved * surplus;
         string fallback = null;
         foreach (var row in target)
         {
-            double selectedFromNative = row.Value - ChanceOf(native, row.Key);
-            if (selectedFromNative <= Epsilon) continue;
-            if (chart < selectedFromNative) return row.Key;
-            chart -= selectedFromNative;
+            double rowSurplus = row.Value - ChanceOf(native, row.Key);
+            if (rowSurplus <= Epsilon) continue;
+            if (point < rowSurplus) return row.Key;
+            point -= rowSurplus;
             fallback = row.Key;
         }
         return fallback;
