@@ -95,14 +95,12 @@ internal static class WeatherPolicy
         {
             // Mixes period and biome into 64 bits and keeps the top 53, which gives a double in
             // [0, 1).
-            long value = period + unchecked((long)0x9E3779B97F4A7C15) +
-                (uint)biome * unchecked((long)0xD1B54A32D192ED03);
-            value = (value ^ (long)((ulong)value >> 30)) *
-                unchecked((long)0xBF58476D1CE4E5B9);
-            value = (value ^ (long)((ulong)value >> 27)) *
-                unchecked((long)0x94D049BB133111EB);
-            value ^= (long)((ulong)value >> 31);
-            return ((ulong)value >> 11) * (1.0 / (1UL << 53));
+            ulong value = (ulong)period + 0x9E3779B97F4A7C15 +
+                (uint)biome * 0xD1B54A32D192ED03;
+            value = (value ^ (value >> 30)) * 0xBF58476D1CE4E5B9;
+            value = (value ^ (value >> 27)) * 0x94D049BB133111EB;
+            value ^= value >> 31;
+            return (value >> 11) * (1.0 / (1UL << 53));
         }
     }
 }
