@@ -221,13 +221,13 @@ internal sealed class WeatherSettings
             return;
         }
         string backup = path + ".1.0.bak";
-        int backup2 = 2;
+        int number = 2;
         // Backups never overwrite one another: .1.0.bak comes first, then .1.0.2.bak, .1.0.3.bak
         // and so on.
         while (File.Exists(backup))
         {
-            backup = path + ".1.0." + backup2 + ".bak";
-            backup2++;
+            backup = path + ".1.0." + number + ".bak";
+            number++;
         }
         File.Copy(path, backup);
         File.WriteAllText(path, "");
