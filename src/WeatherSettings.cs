@@ -243,19 +243,20 @@ internal sealed class WeatherSettings
         string path = config.ConfigFilePath;
         // Maps (section, key) to its line and to whether the '## ' description just above it
         // mentions Mistlands lighting; the flag is null when no description preceded the key.
-        var keys = new Dictionary<(string Group, string Name), (int Line, bool? WasSelected)>();
+        var keys =
+            new Dictionary<(string Group, string Name), (int Line, bool? MistlandsLighting)>();
         string group = "";
-        bool? selected = null;
+        bool? mistlandsLighting = null;
         for (int index = 0; index < lines.Length; index++)
         {
             string line = lines[index].Trim();
             if (line.StartsWith("[") && line.EndsWith("]"))
             {
-                group = line[1..^1]; selected = null;
+                group = line[1..^1]; mistlandsLighting = null;
             }
             else if (line.StartsWith("## ", StringComparison.Ordinal))
             {
-                selected = line.Contains(" Uses Mistlands lighting.");
+                mistlandsLighting = line.Contains(" Uses Mistlands lighting.");
             }
             else if (line.Length > 0 && !line.StartsWith("#"))
             {
@@ -265,10 +266,10 @@ internal sealed class WeatherSettings
                     string name = line[..separator].TrimEnd();
                     if (name is "Clear (%)" or "Clear (Clear) (%)" or
                         "Clear (Mistlands_clear) (%)" or "Mistlands_clear (%)")
-                        keys[(group, name)] = (index, selected);
+                        keys[(group, name)] = (index, mistlandsLighting);
                 }
                 // Cleared after each key, so a description applies only to the next key.
-                selected = null;
+                mistlandsLighting = null;
             }
         }
         bool changed = false;
@@ -301,7 +302,8 @@ internal sealed class WeatherSettings
                 // lighting or when a 'Clear (Clear)' row will take the Clear name. With no
                 // description, it is renamed only in a Mistlands-capable section that lacks a
                 // Mistlands_clear row.
-                if (oldClear.WasSelected == true || hasClearClear || oldClear.WasSelected == null &&
+                if (oldClear.MistlandsLighting == true || hasClearClear ||
+                    oldClear.MistlandsLighting == null &&
                     mistlands && !keys.ContainsKey((section, "Mistlands_clear (%)")))
                     Rename(section, "Clear (%)", "Mistlands_clear (%)");
             }
