@@ -34,13 +34,13 @@ internal static class WeatherPatch
             throw new InvalidOperationException(
                 "Expected one ordinary-weather queue call; weather patch was not applied.");
         int index = code.IndexOf(calls[0]);
-        var original = new CodeInstruction(OpCodes.Ldarg_0);
+        var loadManager = new CodeInstruction(OpCodes.Ldarg_0);
         // Jumps that targeted the call now land on the inserted code, so Replace runs on every
         // path.
-        calls[0].MoveLabelsTo(original);
+        calls[0].MoveLabelsTo(loadManager);
         code.InsertRange(index,
         [
-            original,
+            loadManager,
             new(OpCodes.Ldarg_1),
             new(OpCodes.Ldarg_2),
             new(OpCodes.Call, replace),
