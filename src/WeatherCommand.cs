@@ -15,8 +15,8 @@ internal static class WeatherCommand
         "weather", "Show current weather and the original roll.", Report);
     private static void Report(Terminal.ConsoleEventArgs args)
     {
-        EnvMan environment = EnvMan.instance;
-        string name = environment != null ? environment.GetCurrentEnvironment()?.m_name : null;
+        EnvMan manager = EnvMan.instance;
+        string name = manager != null ? manager.GetCurrentEnvironment()?.m_name : null;
         args.Context.AddString(Describe(name));
     }
 
