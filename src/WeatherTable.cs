@@ -21,8 +21,8 @@ internal sealed class WeatherTable
     private readonly Dictionary<string, ConfigEntry<string>> rows = new();
     private readonly ConfigFile config;
     private readonly string section;
-    private Dictionary<string, double>? lastValid;
-    private string? lastWarning;
+    private Dictionary<string, double> lastValid;
+    private string lastWarning;
     internal readonly ConfigEntry<bool> Enabled;
 
     internal WeatherTable(ConfigFile config, string section)
@@ -57,7 +57,7 @@ internal sealed class WeatherTable
     }
 
     internal IReadOnlyDictionary<string, double> Resolve(
-        Dictionary<string, double> starting, Action<string>? warn)
+        Dictionary<string, double> starting, Action<string> warn)
     {
         var requests = new Dictionary<string, double>();
         foreach (var key in starting.Keys)
@@ -94,7 +94,7 @@ internal sealed class WeatherTable
     }
 
     private IReadOnlyDictionary<string, double> FallBack(
-        Dictionary<string, double> starting, string message, Action<string>? warn)
+        Dictionary<string, double> starting, string message, Action<string> warn)
     {
         var resolved = lastValid == null
             ? null : WeatherPolicy.Resolve(starting, lastValid, out _);
@@ -103,7 +103,7 @@ internal sealed class WeatherTable
         return resolved ?? starting;
     }
 
-    private void Report(string? message, Action<string>? warn)
+    private void Report(string message, Action<string> warn)
     {
         if (message != null && message != lastWarning && warn != null)
             warn(section + " weather. " + message);
