@@ -123,7 +123,6 @@ public sealed class JobTests : IDisposable
             "Chances exceed 100%. Using Clear 50%, Rain 50%, Fog 0%, Light Rain 0%.");
         Assert.All(scaled, roll => Assert.True(roll is "Clear" or "Rain" ||
             roll.EndsWith(":Clear") || roll.EndsWith(":Rain"), roll));
-
     }
 
     [Fact]
